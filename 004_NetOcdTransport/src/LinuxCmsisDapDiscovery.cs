@@ -131,7 +131,7 @@ public static class LinuxCmsisDapDiscovery
                 ReadHex16(usbDirectory, "idVendor"), ReadHex16(usbDirectory, "idProduct"),
                 "CMSIS-DAP v2 libusb", Path.GetFileName(usbDirectory), ReadHex8(interfacePath, "bInterfaceNumber"),
                 inEndpoint.Address, outEndpoint.Address, Math.Max(inEndpoint.Size, outEndpoint.Size),
-                UsesEmbeddedCmsisDapV1: false));
+                UsesInterruptTransfers: false));
         }
     }
 

@@ -83,7 +83,7 @@ public static class WindowsCmsisDapDiscovery
         }
     }
 
-    private static string GetProperty(IntPtr infoSet, ref WindowsHidNative.SpDevinfoData data, uint property)
+    internal static string GetProperty(IntPtr infoSet, ref WindowsHidNative.SpDevinfoData data, uint property)
     {
         var buffer = Marshal.AllocHGlobal(1024);
         try
@@ -98,7 +98,7 @@ public static class WindowsCmsisDapDiscovery
         }
     }
 
-    private static string GetInstanceId(IntPtr infoSet, ref WindowsHidNative.SpDevinfoData data)
+    internal static string GetInstanceId(IntPtr infoSet, ref WindowsHidNative.SpDevinfoData data)
     {
         var buffer = Marshal.AllocHGlobal(1024);
         try
@@ -127,7 +127,7 @@ public static class WindowsCmsisDapDiscovery
         return ampersand < 0 ? serial : serial[..ampersand];
     }
 
-    private static string FindUsbSerial(uint deviceInstance, string initialInstanceId)
+    internal static string FindUsbSerial(uint deviceInstance, string initialInstanceId)
     {
         var current = deviceInstance;
         var currentId = initialInstanceId;
@@ -164,7 +164,7 @@ public static class WindowsCmsisDapDiscovery
         return ParseSerial(initialInstanceId);
     }
 
-    private static ushort ParseHexPart(string value, string prefix)
+    internal static ushort ParseHexPart(string value, string prefix)
     {
         var index = value.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
         // Exactly four hex digits must follow the prefix; a short or absent field gives 0.

@@ -220,3 +220,59 @@ public static class WindowsHidDiscovery
             : (ushort)0;
     }
 }
+
+/// <summary>
+/// CMSIS-DAP v1 over a Windows HID collection. Each request goes out as one output report (report
+/// id 0, then the request padded to the report length) and one input report comes back.
+/// </summary>
+public sealed class WindowsHidTransport : NetOcd.Abstractions.IProbeTransport, IAsyncDisposable
+{
+    private readonly WindowsHidDevice _device;
+    private FileStream? _stream;
+
+    public WindowsHidTransport(WindowsHidDevice device) =>
+        _device = device ?? throw new ArgumentNullException(nameof(device));
+
+    /// <summary>The output report length less its report id byte.</summary>
+    public int PacketSize => Math.Max(1, _device.OutputReportLength - 1);
+
+    public Task OpenAsync(CancellationToken cancellationToken = default)
+    {
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Windows HID transport requires Windows.");
+        if (_stream is not null) return Task.CompletedTask;
+        cancellationToken.ThrowIfCancellationRequested();
+        var handle = WindowsHidDiscovery.OpenHandle(_device.DevicePath);
+        if (handle.IsInvalid)
+        {
+            var error = Marshal.GetLastWin32Error();
+            handle.Dispose();
+            throw new IOException($"Unable to open CMSIS-DAP HID interface '{_device.DevicePath}' (Win32 error {error}).");
+        }
+        // The handle was opened overlapped, so the stream must be asynchronous; no buffer keeps
+        // every write one whole report.
+        _stream = new FileStream(handle, FileAccess.ReadWrite, 0, isAsync: true);
+        return Task.CompletedTask;
+    }
+
+    public async Task<int> ExchangeAsync(ReadOnlyMemory<byte> request, Memory<byte> response, CancellationToken cancellationToken = default)
+    {
+        var stream = _stream ?? throw new InvalidOperationException("Transport is not open.");
+        if (request.Length > PacketSize) throw new ArgumentException("CMSIS-DAP packet exceeds the HID report size.", nameof(request));
+        var report = new byte[PacketSize + 1];
+        request.CopyTo(report.AsMemory(1));
+        await stream.WriteAsync(report, cancellationToken).ConfigureAwait(false);
+        var input = new byte[Math.Max(2, _device.InputReportLength)];
+        var count = await stream.ReadAsync(input, cancellationToken).ConfigureAwait(false);
+        if (count == 0) throw new EndOfStreamException("The HID probe closed the response stream.");
+        // Byte 0 is the report id, which is not part of the CMSIS-DAP response.
+        var length = Math.Min(count - 1, response.Length);
+        input.AsMemory(1, length).CopyTo(response);
+        return length;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_stream is not null) await _stream.DisposeAsync().ConfigureAwait(false);
+        _stream = null;
+    }
+}
