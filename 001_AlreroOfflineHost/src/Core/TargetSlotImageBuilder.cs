@@ -65,9 +65,9 @@ public static class TargetSlotImageBuilder
         // && binds tighter than ||, so this rejects a power reset at either the start or the
         // completion step whenever the programmer supplies no target power.
         if (options.CompletionAction == TargetCompletionAction.PowerReset &&
-            options.PowerMode == TargetPowerMode.None ||
+            options.PowerMode == TargetPowerMode.SelfPowered ||
             options.StartAction == TargetStartAction.PowerReset &&
-            options.PowerMode == TargetPowerMode.None)
+            options.PowerMode == TargetPowerMode.SelfPowered)
         {
             throw new ArgumentException("Power reset requires programmer-supplied target power.");
         }
@@ -89,7 +89,7 @@ public static class TargetSlotImageBuilder
                 throw new ArgumentException("Script image has an invalid size.");
             }
             if (scriptResult is not null &&
-                options.PowerMode == TargetPowerMode.None &&
+                options.PowerMode == TargetPowerMode.SelfPowered &&
                 TargetScriptCompiler.UsesPowerReset(scriptResult))
             {
                 throw new ArgumentException("Power reset in a script requires programmer-supplied target power.");

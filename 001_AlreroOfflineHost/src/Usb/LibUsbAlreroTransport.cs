@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Alrero.Offline.Host.Diagnostics;
 
 namespace Alrero.Offline.Host.Usb;
 

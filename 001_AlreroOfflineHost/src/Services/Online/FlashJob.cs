@@ -298,7 +298,7 @@ public sealed partial class FlashJobManager(
 
     private static string DescribeException(Exception exception) => exception switch
     {
-        NetOcdConnectionException connection when connection.Stage == NetOcdConnectionStage.Authentication =>
+        NetOcdConnectionException connection when connection.Stage == NetOcdConnectionStage.ProbeAuthentication =>
             "调试器身份认证失败：" + connection.Message,
         NetOcdConnectionException connection =>
             $"MCU 连接失败（{connection.Stage}）：{connection.Message}",
