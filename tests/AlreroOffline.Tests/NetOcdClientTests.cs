@@ -97,7 +97,7 @@ public sealed class NetOcdClientTests
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".hex");
         // Four bytes at 0x08000000 and four at 0x30000000, where the device has no flash.
-        File.WriteAllText(path, ":020000040800F2\n:040000001122334452\n:020000043000CA\n:040000005566778802\n:00000001FF\n");
+        File.WriteAllText(path, ":020000040800F2\n:040000001122334452\n:020000043000CA\n:040000005566778842\n:00000001FF\n");
         try
         {
             var result = await _client.FlashAsync(Flash(path));
