@@ -19,7 +19,6 @@ public static class CortexM
     public const uint DhcsrDebugKey = 0xA05F_0000;
     public const uint DhcsrDebugEnable = 1u << 0;
     public const uint DhcsrHalt = 1u << 1;
-    public const uint DhcsrStep = 1u << 2;
     public const uint DhcsrRegisterReady = 1u << 16;
     public const uint DhcsrHalted = 1u << 17;
     public const uint DhcsrSleeping = 1u << 18;
