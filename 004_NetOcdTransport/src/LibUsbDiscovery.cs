@@ -13,14 +13,15 @@ internal static partial class LibUsbDiscovery
     {
         var result = new List<CmsisDapDeviceDescriptor>();
         LibUsbNativeResolver.EnsureInitialized();
-
-        if (Native.Init(out var context) < 0)
-        {
-            return result;
-        }
+        nint context = 0;
 
         try
         {
+            if (Native.Init(out context) < 0)
+            {
+                return result;
+            }
+
             var count = Native.GetDeviceList(context, out var listPointer);
             if (count < 0)
             {
@@ -48,8 +49,12 @@ internal static partial class LibUsbDiscovery
         }
         finally
         {
-            // Runs even when Init failed, so Exit may receive the context value Init left behind.
-            Native.Exit(context);
+            // A missing library or a failed Init leaves no context, and Exit is only for one Init
+            // created.
+            if (context != 0)
+            {
+                Native.Exit(context);
+            }
         }
 
         return result;
