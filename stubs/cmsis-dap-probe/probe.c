@@ -1,15 +1,21 @@
 /*
  * STAND-IN, not a real driver: a libusb-1.0.so.0 that presents one emulated CMSIS-DAP v2 probe
- * wired to one emulated Cortex-M target board. No machine here has a probe or a board, so runs and
- * tests put this library beside the program in place of Debian's libusb. It exports the libusb
- * calls that the project makes and answers them for its single device; behind the bulk endpoints
- * sits a CMSIS-DAP command processor, an ADIv5 SW-DP with one AHB MEM-AP, and a Cortex-M core
- * whose Thumb code libunicorn runs.
+ * wired to one emulated Cortex-M target board, and one emulated Alrero programmer. No machine here
+ * has a probe, a board or a programmer, so runs and tests put this library beside the program in
+ * place of Debian's libusb. It exports the libusb calls that the project makes and answers them for
+ * its two devices. Behind the probe's bulk endpoints sits a CMSIS-DAP command processor with the
+ * commands the project sends, an ADIv5 SW-DP with one AHB MEM-AP, and a Cortex-M core whose Thumb
+ * code libunicorn runs.
  *
  * Target memory: 64 KiB flash at 0x08000000 (erased to 0xFF, writable by the core only, as plain
  * memory the pack's FLM programs) and 20 KiB RAM at 0x20000000. While a file named
  * "target-detached" exists beside this library the target gives no SWD ACK; when the file is gone
  * again the board answers as a fresh one.
+ *
+ * The programmer shares the probe's VID:PID but names Alrero in its product string. It loops back:
+ * what is written to bulk OUT 0x03 is what bulk IN 0x83 returns. While a file named
+ * "programmer-detached" exists beside this library it is missing from the device list and
+ * transfers on its open handles fail with LIBUSB_ERROR_NO_DEVICE.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -34,6 +40,8 @@
 
 #define EP_OUT 0x01
 #define EP_IN 0x81
+#define PROGRAMMER_EP_OUT 0x03
+#define PROGRAMMER_EP_IN 0x83
 
 #define ACK_OK 1
 #define ACK_FAULT 4
@@ -45,10 +53,7 @@
 
 #define CSYSPWRUPREQ (1u << 30)
 #define CDBGPWRUPREQ (1u << 28)
-#define STICKYORUN (1u << 1)
-#define STICKYCMP (1u << 4)
 #define STICKYERR (1u << 5)
-#define WDATAERR (1u << 7)
 
 #define DHCSR 0xE000EDF0u
 #define DCRSR 0xE000EDF4u
@@ -58,18 +63,17 @@
 #define CPUID 0xE000ED00u
 
 struct libusb_context { int unused; };
-struct libusb_device { int unused; };
-struct libusb_device_handle { int claimed; };
+struct libusb_device { int programmer; struct libusb_device_handle *claimed_by; };
+struct libusb_device_handle { struct libusb_device *device; };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static struct libusb_device the_device;
-static struct libusb_device_handle *claimed_by;
+static struct libusb_device probe_device = { 0, NULL }, programmer_device = { 1, NULL };
 
 /* Board state. */
 static uc_engine *uc;
 static int board_present;
-static uint32_t ctrl_stat, select_reg, rdbuff, match_mask = 0xFFFFFFFFu, match_retry;
-static uint32_t csw = 0x02, tar;
+static uint32_t ctrl_stat, select_reg;
+static uint32_t csw, tar;
 static uint32_t dhcsr_control, demcr, dcrdr;
 static int halted, lockup, reset_seen, regs_ready;
 
@@ -77,31 +81,41 @@ static int halted, lockup, reset_seen, regs_ready;
 static uint8_t response[PACKET_SIZE];
 static int response_length = -1;
 
-static const char *strings[] = { "", "NetOcd stand-in", "Stand-in CMSIS-DAP", "STANDIN0001", "CMSIS-DAP v2" };
+/* Programmer state: the bytes written and not yet read back. */
+static uint8_t loopback[4096];
+static int queued;
 
-static const struct libusb_endpoint_descriptor endpoints[2] = {
-    { LIBUSB_DT_ENDPOINT_SIZE, LIBUSB_DT_ENDPOINT, EP_OUT, LIBUSB_TRANSFER_TYPE_BULK, PACKET_SIZE, 0, 0, 0, NULL, 0 },
-    { LIBUSB_DT_ENDPOINT_SIZE, LIBUSB_DT_ENDPOINT, EP_IN, LIBUSB_TRANSFER_TYPE_BULK, PACKET_SIZE, 0, 0, 0, NULL, 0 },
-};
-static const struct libusb_interface_descriptor alt_setting = {
-    LIBUSB_DT_INTERFACE_SIZE, LIBUSB_DT_INTERFACE, 0, 0, 2, 0xFF, 0, 0, 4, endpoints, NULL, 0,
-};
+static const char *strings[] = { "", "NetOcd stand-in", "Stand-in CMSIS-DAP", "STANDIN0001", "CMSIS-DAP v2", "Stand-in Alrero programmer" };
+
+/* Both devices have one vendor-class interface with a bulk OUT and a bulk IN endpoint. */
+#define BULK_ENDPOINT(address) { LIBUSB_DT_ENDPOINT_SIZE, LIBUSB_DT_ENDPOINT, address, LIBUSB_TRANSFER_TYPE_BULK, PACKET_SIZE, 0, 0, 0, NULL, 0 }
+#define VENDOR_INTERFACE(name_index, endpoint_list) \
+    { LIBUSB_DT_INTERFACE_SIZE, LIBUSB_DT_INTERFACE, 0, 0, 2, 0xFF, 0, 0, name_index, endpoint_list, NULL, 0 }
+#define CONFIG(interface_list) \
+    { LIBUSB_DT_CONFIG_SIZE, LIBUSB_DT_CONFIG, LIBUSB_DT_CONFIG_SIZE + LIBUSB_DT_INTERFACE_SIZE + 2 * LIBUSB_DT_ENDPOINT_SIZE, \
+      1, 1, 0, 0x80, 50, interface_list, NULL, 0 }
+
+static const struct libusb_endpoint_descriptor endpoints[2] = { BULK_ENDPOINT(EP_OUT), BULK_ENDPOINT(EP_IN) };
+static const struct libusb_interface_descriptor alt_setting = VENDOR_INTERFACE(4, endpoints);
 static const struct libusb_interface interfaces[1] = { { &alt_setting, 1 } };
-static const struct libusb_config_descriptor config = {
-    LIBUSB_DT_CONFIG_SIZE, LIBUSB_DT_CONFIG, LIBUSB_DT_CONFIG_SIZE + LIBUSB_DT_INTERFACE_SIZE + 2 * LIBUSB_DT_ENDPOINT_SIZE,
-    1, 1, 0, 0x80, 50, interfaces, NULL, 0,
-};
+static const struct libusb_config_descriptor config = CONFIG(interfaces);
+
+/* The programmer's interface has no name, so nothing takes it for a CMSIS-DAP interface. */
+static const struct libusb_endpoint_descriptor programmer_endpoints[2] = { BULK_ENDPOINT(PROGRAMMER_EP_OUT), BULK_ENDPOINT(PROGRAMMER_EP_IN) };
+static const struct libusb_interface_descriptor programmer_alt_setting = VENDOR_INTERFACE(0, programmer_endpoints);
+static const struct libusb_interface programmer_interfaces[1] = { { &programmer_alt_setting, 1 } };
+static const struct libusb_config_descriptor programmer_config = CONFIG(programmer_interfaces);
 
 /* ---- target board ---------------------------------------------------------------------- */
 
-static int detached_file_exists(void)
+static int detached_file_exists(const char *name)
 {
     Dl_info info;
     char path[4096];
     if (!dladdr((void *)&detached_file_exists, &info) || !info.dli_fname) return 0;
     snprintf(path, sizeof path, "%s", info.dli_fname);
     char *slash = strrchr(path, '/');
-    snprintf(slash ? slash + 1 : path, sizeof path - (slash ? (size_t)(slash + 1 - path) : 0), "target-detached");
+    snprintf(slash ? slash + 1 : path, sizeof path - (slash ? (size_t)(slash + 1 - path) : 0), "%s", name);
     return access(path, F_OK) == 0;
 }
 
@@ -152,8 +166,7 @@ static void fresh_board(void)
     memset(erased, 0xFF, sizeof erased);
     uc_mem_write(uc, FLASH_BASE, erased, sizeof erased);
     uc_mem_write(uc, RAM_BASE, cleared, sizeof cleared);
-    ctrl_stat = select_reg = rdbuff = dhcsr_control = demcr = dcrdr = tar = 0;
-    csw = 0x02;
+    ctrl_stat = select_reg = dhcsr_control = demcr = dcrdr = tar = csw = 0;
     halted = regs_ready = 0;
     reset_core();
     /* An erased board has no valid reset vector, so its core locks up at once. */
@@ -163,7 +176,7 @@ static void fresh_board(void)
 
 static void update_presence(void)
 {
-    if (detached_file_exists()) board_present = 0;
+    if (detached_file_exists("target-detached")) board_present = 0;
     else if (!board_present) fresh_board();
 }
 
@@ -176,8 +189,6 @@ static int core_register(uint32_t selector)
         case 14: return UC_ARM_REG_LR;
         case 15: return UC_ARM_REG_PC;
         case 16: return UC_ARM_REG_XPSR;
-        case 17: return UC_ARM_REG_MSP;
-        case 18: return UC_ARM_REG_PSP;
         default: return -1;
     }
 }
@@ -185,11 +196,10 @@ static int core_register(uint32_t selector)
 static void write_dhcsr(uint32_t value)
 {
     if ((value >> 16) != 0xA05F) return;
-    dhcsr_control = value & 0xF;
-    int debug = value & 1, halt = (value >> 1) & 1, step = (value >> 2) & 1;
+    dhcsr_control = value & 3;
+    int debug = value & 1, halt = (value >> 1) & 1;
     if (debug && halt) { halted = 1; return; }
     if (!halted && !lockup) return;
-    if (debug && step) { lockup = 0; run_core(1); halted = 1; return; }
     lockup = 0;
     run_core(STEP_BUDGET);
 }
@@ -209,21 +219,15 @@ static int bus_read32(uint32_t address, uint32_t *value)
             return 0;
         case DCRDR: *value = dcrdr; return 0;
         case DEMCR: *value = demcr; return 0;
-        case AIRCR: *value = 0xFA050000u; return 0;
-        case DCRSR: *value = 0; return 0;
         default: return -1;
     }
 }
 
-static int bus_write(uint32_t address, uint32_t value, int size)
+/* The project sets only 32-bit accesses in CSW, so every write is one word. */
+static int bus_write(uint32_t address, uint32_t value)
 {
-    if (address >= RAM_BASE && address + (uint32_t)size <= RAM_BASE + RAM_SIZE)
-    {
-        uint32_t lane = (address & 3u) * 8u;
-        uint32_t shifted = value >> lane;
-        return uc_mem_write(uc, address, &shifted, (size_t)size) == UC_ERR_OK ? 0 : -1;
-    }
-    if (size != 4) return -1;
+    if (address >= RAM_BASE && address + 4u <= RAM_BASE + RAM_SIZE)
+        return uc_mem_write(uc, address, &value, 4) == UC_ERR_OK ? 0 : -1;
     switch (address)
     {
         case DHCSR: write_dhcsr(value); return 0;
@@ -255,21 +259,19 @@ static int bus_write(uint32_t address, uint32_t value, int size)
     }
 }
 
-static int size_bytes(void) { return 1 << (csw & 7); }
-
-/* One DRW access at TAR, with the CSW size, byte lanes and auto-increment. */
+/* One word DRW access at TAR, with CSW's single auto-increment. */
 static int drw_access(int read, uint32_t *value)
 {
-    int size = size_bytes(), result;
+    int result;
     if (read)
     {
         uint32_t word = 0;
         result = bus_read32(tar, &word);
         *value = word;
     }
-    else result = bus_write(tar, *value, size);
+    else result = bus_write(tar, *value);
     if (result == 0 && ((csw >> 4) & 3) == 1)
-        tar = (tar & ~0x3FFu) | ((tar + (uint32_t)size) & 0x3FFu);
+        tar = (tar & ~0x3FFu) | ((tar + 4u) & 0x3FFu);
     return result;
 }
 
@@ -283,28 +285,19 @@ static int swd_transfer(uint8_t request, uint32_t *value)
     {
         if (read)
         {
-            switch (a)
-            {
-                case 0x0: *value = DPIDR_VALUE; break;
-                case 0x4:
-                    *value = ctrl_stat | ((ctrl_stat & CSYSPWRUPREQ) << 1) | ((ctrl_stat & CDBGPWRUPREQ) << 1);
-                    break;
-                case 0x8: *value = 0; break;
-                default: *value = rdbuff; break;
-            }
+            *value = a == 0x0 ? DPIDR_VALUE
+                   : a == 0x4 ? ctrl_stat | ((ctrl_stat & CSYSPWRUPREQ) << 1) | ((ctrl_stat & CDBGPWRUPREQ) << 1)
+                   : 0;
             return ACK_OK;
         }
         switch (a)
         {
             case 0x0:
-                if (*value & (1u << 1)) ctrl_stat &= ~STICKYCMP;
                 if (*value & (1u << 2)) ctrl_stat &= ~STICKYERR;
-                if (*value & (1u << 3)) ctrl_stat &= ~WDATAERR;
-                if (*value & (1u << 4)) ctrl_stat &= ~STICKYORUN;
                 return ACK_OK;
             case 0x4:
                 if (ctrl_stat & STICKYERR) return ACK_FAULT;
-                ctrl_stat = (ctrl_stat & (STICKYERR | STICKYCMP | STICKYORUN | WDATAERR)) | (*value & 0x50000F00u);
+                ctrl_stat = (ctrl_stat & STICKYERR) | (*value & (CSYSPWRUPREQ | CDBGPWRUPREQ));
                 return ACK_OK;
             case 0x8:
                 if (ctrl_stat & STICKYERR) return ACK_FAULT;
@@ -323,21 +316,9 @@ static int swd_transfer(uint8_t request, uint32_t *value)
     int fault = 0;
     switch (reg)
     {
-        case 0x00:
-            if (read) *value = csw | (1u << 6);
-            else csw = *value & 0xFF000F37u;
-            break;
-        case 0x04:
-            if (read) *value = tar; else tar = *value;
-            break;
+        case 0x00: if (!read) csw = *value; break;
+        case 0x04: if (!read) tar = *value; break;
         case 0x0C: fault = drw_access(read, value); break;
-        case 0x10: case 0x14: case 0x18: case 0x1C:
-        {
-            uint32_t address = (tar & ~0xFu) | (reg & 0xC);
-            fault = read ? bus_read32(address, value) : bus_write(address, *value, 4);
-            break;
-        }
-        case 0xF8: if (read) *value = 0xE00FF003u; break;
         case 0xFC: if (read) *value = AP_IDR_VALUE; break;
         default: if (read) *value = 0; break;
     }
@@ -346,7 +327,6 @@ static int swd_transfer(uint8_t request, uint32_t *value)
         ctrl_stat |= STICKYERR;
         return ACK_FAULT;
     }
-    if (read) rdbuff = *value;
     return ACK_OK;
 }
 
@@ -355,29 +335,12 @@ static int swd_transfer(uint8_t request, uint32_t *value)
 static uint32_t read_u32(const uint8_t *p) { return p[0] | (p[1] << 8) | (p[2] << 16) | ((uint32_t)p[3] << 24); }
 static void write_u32(uint8_t *p, uint32_t v) { p[0] = v; p[1] = v >> 8; p[2] = v >> 16; p[3] = v >> 24; }
 
-static int info_string(uint8_t *out, const char *text)
-{
-    size_t length = strlen(text) + 1;
-    out[1] = (uint8_t)length;
-    memcpy(out + 2, text, length);
-    return 2 + (int)length;
-}
-
+/* DAP_Info answers the packet size (0xFF), the only id the project asks for. */
 static int dap_info(const uint8_t *in, uint8_t *out)
 {
-    out[1] = 0;
-    switch (in[1])
-    {
-        case 0x01: return info_string(out, strings[1]);
-        case 0x02: return info_string(out, strings[2]);
-        case 0x03: return info_string(out, strings[3]);
-        case 0x04: return info_string(out, "2.1.0");
-        case 0x09: return info_string(out, "1.0.0");
-        case 0xF0: out[1] = 1; out[2] = 0x01; return 3; /* SWD only */
-        case 0xFE: out[1] = 1; out[2] = 1; return 3;
-        case 0xFF: out[1] = 2; out[2] = PACKET_SIZE; out[3] = 0; return 4;
-        default: return 2;
-    }
+    if (in[1] != 0xFF) return 2;
+    out[1] = 2; out[2] = PACKET_SIZE; out[3] = 0;
+    return 4;
 }
 
 static int dap_transfer(const uint8_t *in, int in_length, uint8_t *out)
@@ -389,19 +352,7 @@ static int dap_transfer(const uint8_t *in, int in_length, uint8_t *out)
         uint8_t request = in[position++];
         uint32_t value = 0;
         int read = (request >> 1) & 1;
-        if (!read && (request & 0x20)) { match_mask = read_u32(in + position); position += 4; continue; }
         if (!read) { value = read_u32(in + position); position += 4; }
-        if (read && (request & 0x10))
-        {
-            uint32_t expected = read_u32(in + position);
-            position += 4;
-            uint32_t tries = 0;
-            do ack = swd_transfer(request, &value);
-            while (ack == ACK_OK && (value & match_mask) != expected && tries++ < match_retry);
-            if (ack == ACK_OK && (value & match_mask) != expected) { ack |= 0x10; break; }
-            if (ack != ACK_OK) break;
-            continue;
-        }
         ack = swd_transfer(request, &value);
         if (ack != ACK_OK) break;
         if (read) { write_u32(out + written, value); written += 4; }
@@ -431,7 +382,7 @@ static int dap_transfer_block(const uint8_t *in, uint8_t *out)
     return written;
 }
 
-/* Returns the response length, or -1 when the command has no response. */
+/* Returns the response length; every command the project sends has a response. */
 static int process_command(const uint8_t *in, int length, uint8_t *out)
 {
     out[0] = in[0];
@@ -439,13 +390,11 @@ static int process_command(const uint8_t *in, int length, uint8_t *out)
     switch (in[0])
     {
         case 0x00: return dap_info(in, out);
-        case 0x01: return 2; /* HostStatus */
-        case 0x02: out[1] = (in[1] == 0 || in[1] == 1) ? 1 : 0; return 2; /* Connect: SWD only */
+        case 0x02: out[1] = in[1] == 1 ? 1 : 0; return 2; /* Connect: SWD only */
         case 0x03: return 2; /* Disconnect */
-        case 0x04: match_retry = in[4] | (in[5] << 8); return 2; /* TransferConfigure */
+        case 0x04: return 2; /* TransferConfigure: no value matches are sent, so its retries go unused */
         case 0x05: return dap_transfer(in, length, out);
         case 0x06: return dap_transfer_block(in, out);
-        case 0x07: return -1; /* TransferAbort has no response */
         case 0x08: /* WriteABORT */
         {
             uint32_t value = read_u32(in + 2);
@@ -453,13 +402,6 @@ static int process_command(const uint8_t *in, int length, uint8_t *out)
             if (swd_transfer(0x00, &value) != ACK_OK) out[1] = 0xFF;
             return 2;
         }
-        case 0x09: usleep(in[1] | (in[2] << 8)); return 2; /* Delay */
-        case 0x0A: /* ResetTarget */
-            update_presence();
-            if (board_present) { reset_core(); if (!(dhcsr_control & 2u)) run_core(STEP_BUDGET); }
-            out[2] = 1;
-            return 3;
-        case 0x10: out[1] = (uint8_t)(in[1] | 0x80); return 2; /* SWJ_Pins: nRESET reads high */
         case 0x11: return 2; /* SWJ_Clock */
         case 0x12: return 2; /* SWJ_Sequence */
         case 0x13: return 2; /* SWD_Configure */
@@ -467,7 +409,7 @@ static int process_command(const uint8_t *in, int length, uint8_t *out)
     }
 }
 
-/* ---- libusb API for the one device ------------------------------------------------------ */
+/* ---- libusb API for the two devices ---------------------------------------------------- */
 
 static void ensure_board(void)
 {
@@ -485,55 +427,67 @@ EXPORT int libusb_init(libusb_context **context)
 
 EXPORT void libusb_exit(libusb_context *context) { free(context); }
 
+/* A detached programmer also loses what was queued, so it comes back empty. */
+static int programmer_present(void)
+{
+    if (!detached_file_exists("programmer-detached")) return 1;
+    queued = 0;
+    return 0;
+}
+
 EXPORT ssize_t libusb_get_device_list(libusb_context *context, libusb_device ***list)
 {
     (void)context;
-    *list = calloc(2, sizeof **list);
-    (*list)[0] = &the_device;
-    return 1;
+    *list = calloc(3, sizeof **list);
+    (*list)[0] = &probe_device;
+    pthread_mutex_lock(&lock);
+    int present = programmer_present();
+    pthread_mutex_unlock(&lock);
+    if (present) (*list)[1] = &programmer_device;
+    return 1 + present;
 }
 
 EXPORT void libusb_free_device_list(libusb_device **list, int unref_devices) { (void)unref_devices; free(list); }
 
 EXPORT int libusb_get_device_descriptor(libusb_device *device, struct libusb_device_descriptor *descriptor)
 {
-    (void)device;
     struct libusb_device_descriptor value = {
         LIBUSB_DT_DEVICE_SIZE, LIBUSB_DT_DEVICE, 0x0200, 0xEF, 0x02, 0x01, 64,
         0x0D28, 0x0204, 0x0100, 1, 2, 3, 1,
     };
+    /* The programmer names Alrero in its product string and has no serial number. */
+    if (device->programmer) { value.iProduct = 5; value.iSerialNumber = 0; }
     *descriptor = value;
     return 0;
 }
 
 EXPORT int libusb_get_config_descriptor(libusb_device *device, uint8_t index, struct libusb_config_descriptor **result)
 {
-    (void)device;
     if (index != 0) return LIBUSB_ERROR_NOT_FOUND;
-    *result = (struct libusb_config_descriptor *)&config;
+    *result = (struct libusb_config_descriptor *)(device->programmer ? &programmer_config : &config);
     return 0;
 }
 
 EXPORT void libusb_free_config_descriptor(struct libusb_config_descriptor *descriptor) { (void)descriptor; }
 EXPORT uint8_t libusb_get_bus_number(libusb_device *device) { (void)device; return 1; }
-EXPORT uint8_t libusb_get_device_address(libusb_device *device) { (void)device; return 7; }
+EXPORT uint8_t libusb_get_device_address(libusb_device *device) { return device->programmer ? 8 : 7; }
 
 EXPORT int libusb_open(libusb_device *device, libusb_device_handle **handle)
 {
-    (void)device;
     *handle = calloc(1, sizeof **handle);
+    (*handle)->device = device;
     return 0;
 }
 
 EXPORT void libusb_close(libusb_device_handle *handle)
 {
     pthread_mutex_lock(&lock);
-    if (claimed_by == handle) claimed_by = NULL;
+    if (handle->device->claimed_by == handle) handle->device->claimed_by = NULL;
     pthread_mutex_unlock(&lock);
     free(handle);
 }
 
-EXPORT libusb_device *libusb_get_device(libusb_device_handle *handle) { (void)handle; return &the_device; }
+EXPORT libusb_device *libusb_get_device(libusb_device_handle *handle) { return handle->device; }
 
 EXPORT int libusb_get_string_descriptor_ascii(libusb_device_handle *handle, uint8_t index, unsigned char *data, int length)
 {
@@ -551,8 +505,9 @@ EXPORT int libusb_claim_interface(libusb_device_handle *handle, int number)
 {
     if (number != 0) return LIBUSB_ERROR_NOT_FOUND;
     pthread_mutex_lock(&lock);
-    int result = claimed_by && claimed_by != handle ? LIBUSB_ERROR_BUSY : 0;
-    if (result == 0) claimed_by = handle;
+    libusb_device *device = handle->device;
+    int result = device->claimed_by && device->claimed_by != handle ? LIBUSB_ERROR_BUSY : 0;
+    if (result == 0) device->claimed_by = handle;
     pthread_mutex_unlock(&lock);
     return result;
 }
@@ -561,19 +516,48 @@ EXPORT int libusb_release_interface(libusb_device_handle *handle, int number)
 {
     (void)number;
     pthread_mutex_lock(&lock);
-    int result = claimed_by == handle ? 0 : LIBUSB_ERROR_NOT_FOUND;
-    if (result == 0) claimed_by = NULL;
+    int result = handle->device->claimed_by == handle ? 0 : LIBUSB_ERROR_NOT_FOUND;
+    if (result == 0) handle->device->claimed_by = NULL;
     pthread_mutex_unlock(&lock);
     return result;
 }
 
+/* The programmer's loopback; called with the lock held. A read with nothing queued waits out its
+ * timeout, as a device that has nothing to send. */
+static int programmer_transfer(unsigned char endpoint, unsigned char *data, int length, int *transferred, unsigned int timeout)
+{
+    if (endpoint == PROGRAMMER_EP_OUT)
+    {
+        int size = length < (int)sizeof loopback - queued ? length : (int)sizeof loopback - queued;
+        memcpy(loopback + queued, data, (size_t)size);
+        queued += size;
+        *transferred = size;
+        return size < length ? LIBUSB_ERROR_TIMEOUT : 0;
+    }
+    if (endpoint != PROGRAMMER_EP_IN) return LIBUSB_ERROR_NOT_FOUND;
+    if (queued == 0)
+    {
+        pthread_mutex_unlock(&lock);
+        usleep((useconds_t)timeout * 1000);
+        pthread_mutex_lock(&lock);
+        return LIBUSB_ERROR_TIMEOUT;
+    }
+    int size = length < queued ? length : queued;
+    memcpy(data, loopback, (size_t)size);
+    memmove(loopback, loopback + size, (size_t)(queued - size));
+    queued -= size;
+    *transferred = size;
+    return 0;
+}
+
 EXPORT int libusb_bulk_transfer(libusb_device_handle *handle, unsigned char endpoint, unsigned char *data, int length, int *transferred, unsigned int timeout)
 {
-    (void)timeout;
     *transferred = 0;
     pthread_mutex_lock(&lock);
     int result = 0;
-    if (claimed_by != handle) result = LIBUSB_ERROR_IO;
+    if (handle->device->programmer && !programmer_present()) result = LIBUSB_ERROR_NO_DEVICE;
+    else if (handle->device->claimed_by != handle) result = LIBUSB_ERROR_IO;
+    else if (handle->device->programmer) result = programmer_transfer(endpoint, data, length, transferred, timeout);
     else if (endpoint == EP_OUT)
     {
         uint8_t request[PACKET_SIZE] = { 0 };

@@ -1,3 +1,4 @@
+using Alrero.Offline.Host.Core;
 using Alrero.Offline.Host.Usb;
 using Xunit;
 
@@ -60,25 +61,57 @@ public sealed class UsbTests
     }
 
     [Fact]
-    public async Task MonitorWithTheNativeWatcherSeesTheStandInProbe()
+    public async Task MonitorWithTheNativeWatcherSeesTheProgrammerLeaveAndComeBack()
     {
-        var seen = new TaskCompletionSource<UsbDeviceSnapshot>();
-        var monitor = new UsbDeviceMonitor((snapshot, _) => { seen.TrySetResult(snapshot); return Task.CompletedTask; });
+        var snapshots = new List<UsbDeviceSnapshot>();
+        bool Latest(Func<UsbDeviceSnapshot, bool> check) { lock (snapshots) return snapshots.Count > 0 && check(snapshots[^1]); }
+        var monitor = new UsbDeviceMonitor((snapshot, _) => { lock (snapshots) snapshots.Add(snapshot); return Task.CompletedTask; },
+            unsupportedFallback: TimeSpan.FromMilliseconds(50));
         monitor.Start();
-        var snapshot = await seen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Until(() => Latest(snapshot => snapshot.Locations.SetEquals(["1:7:0D28:0204", "1:8:0D28:0204"])));
+        using (StandIn.DetachProgrammer())
+        {
+            await Until(() => Latest(snapshot => snapshot.Locations.SetEquals(["1:7:0D28:0204"])));
+        }
+        await Until(() => Latest(snapshot => snapshot.Locations.Contains("1:8:0D28:0204")));
         await monitor.DisposeAsync();
-        Assert.Contains("1:7:0D28:0204", snapshot.Locations);
     }
 
     [Fact]
-    public async Task AlreroTransportFindsNoAlreroDeviceAndRefusesIoWhileDisconnected()
+    public async Task AlreroTransportCarriesAFrameToTheProgrammerAndBackAndSeesItUnplugged()
     {
-        await using var transport = new LibUsbAlreroTransport(new UsbTrafficLog(enabled: true));
-        await Assert.ThrowsAsync<IOException>(() => transport.ConnectAsync());
-        Assert.False(transport.IsConnected);
-        Assert.False(await transport.CheckConnectionAsync());
-        await Assert.ThrowsAsync<InvalidOperationException>(() => transport.WriteAsync(new byte[] { 1 }, 100));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => transport.ReadAsync(new byte[64], 100));
+        var log = new UsbTrafficLog(enabled: true);
+        await using var transport = new LibUsbAlreroTransport(log);
+        await transport.ConnectAsync();
+        Assert.Equal("1:8:0D28:0204", transport.UsbLocation);
+
+        var frame = new AlreroFrame((byte)'h', 0, 1, 2, [1, 2, 3, 4]);
+        await transport.WriteAsync(frame.Encode(), 100);
+        var buffer = new byte[64];
+        var parser = new AlreroFrameStreamParser();
+        parser.Append(buffer.AsSpan(0, await transport.ReadAsync(buffer, 100)));
+        Assert.True(parser.TryReadResponse(out var echoed));
+        Assert.Equal(frame.Payload, echoed!.Payload);
+        Assert.Equal(0, await transport.ReadAsync(buffer, 10));
+        Assert.Equal(["TX", "RX"], log.Read().Entries.Select(entry => entry.Direction));
+        Assert.Equal(Convert.ToHexString(frame.Encode()), log.Read().Entries[1].Hex);
+
+        using (StandIn.DetachProgrammer())
+        {
+            Assert.False(await transport.CheckConnectionAsync());
+            Assert.Null(transport.UsbLocation);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => transport.WriteAsync(frame.Encode(), 100));
+            await Assert.ThrowsAsync<IOException>(() => transport.ConnectAsync());
+        }
+
+        await transport.ConnectAsync();
+        Assert.True(await transport.CheckConnectionAsync());
+        using (StandIn.DetachProgrammer())
+        {
+            var error = await Assert.ThrowsAsync<IOException>(() => transport.ReadAsync(buffer, 100));
+            Assert.Contains("disconnected during bulk IN", error.Message);
+            Assert.False(transport.IsConnected);
+        }
     }
 
     private static async Task Until(Func<bool> condition)
