@@ -71,7 +71,14 @@ public sealed partial class LibUsbTransport : IProbeTransport, IAsyncDisposable
     private unsafe nint OpenMatchingDevice()
     {
         var count = LibUsb.GetDeviceList(_context, out var list);
-        if (count < 0) Check((int)count, "enumerate USB devices");
+        // A failed enumeration releases the context from Init before throwing, as a failed
+        // claim does, so a later open starts afresh.
+        if (count < 0)
+        {
+            LibUsb.Exit(_context);
+            _context = 0;
+            Check((int)count, "enumerate USB devices");
+        }
         try
         {
             for (nint i = 0; i < count; i++)

@@ -171,7 +171,8 @@ public static class LinuxCmsisDapDiscovery
         byte.TryParse(Read(directory, file), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value)
             ? value : (byte)0;
 
+    // Sysfs writes wMaxPacketSize in hex, as it does the other descriptor fields ("0040" is 64).
     private static int ReadInt(string directory, string file, int fallback) =>
-        int.TryParse(Read(directory, file), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
+        int.TryParse(Read(directory, file), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value)
             ? value : fallback;
 }

@@ -18,7 +18,13 @@ public sealed class SerializedProbeTransport : IProbeTransport, IAsyncDisposable
         // Waiting for the gate can be cancelled; then the inner exchange never starts and nothing
         // is released.
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try { return await _inner.ExchangeAsync(request, response, cancellationToken).ConfigureAwait(false); }
+        try
+        {
+            // An exchange that waited while disposal took the gate must not reach the closed
+            // inner transport.
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            return await _inner.ExchangeAsync(request, response, cancellationToken).ConfigureAwait(false);
+        }
         finally { _gate.Release(); }
     }
     public async ValueTask DisposeAsync()

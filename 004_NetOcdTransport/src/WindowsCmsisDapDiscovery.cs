@@ -160,8 +160,10 @@ public static class WindowsCmsisDapDiscovery
             currentId = s;
         }
 
-        // Fall back to the original instance id if no suitable serial was found
-        return ParseSerial(initialInstanceId);
+        // No parent carries a real serial. The instance id's own segment is one Windows made up
+        // and other probes may share it, so none is given: callers keep such a probe apart by
+        // its device path, or leave it out.
+        return string.Empty;
     }
 
     internal static ushort ParseHexPart(string value, string prefix)
