@@ -189,6 +189,8 @@ public sealed class HostCoreTests
             Options(TargetScriptCompiler.Compile("preset(10)")) with { PowerMode = TargetPowerMode.SelfPowered }));
         Assert.Throws<ArgumentException>(() => TargetSlotImageBuilder.Build(SampleHex, algorithm, Options() with { TargetFirmwareMaxSize = 1000 }));
         Assert.Throws<ArgumentException>(() => TargetSlotImageBuilder.Build(SampleHex, algorithm, Options() with { FirmwareName = new string('W', 400) }));
+        // A narrow name whose bitmap fits but whose UTF-8 bytes overrun the 128-byte name field.
+        Assert.Throws<ArgumentException>(() => TargetSlotImageBuilder.Build(SampleHex, algorithm, Options() with { FirmwareName = new string('i', 130) }));
     }
 
     [Fact]

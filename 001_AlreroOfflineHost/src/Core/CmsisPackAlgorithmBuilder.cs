@@ -539,15 +539,17 @@ public static class CmsisPackAlgorithmBuilder
         var device = context.Devices.FirstOrDefault(d => string.Equals(d.Name, deviceName.Trim(), StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidDataException($"CMSIS-Pack does not define device '{deviceName}'.");
         var images = new List<(AlgorithmDescriptor Descriptor, FlmImage Flm)>();
+        var failures = new List<(AlgorithmDescriptor Descriptor, string Error)>();
         foreach (var descriptor in device.Algorithms)
         {
             try
             {
                 images.Add((descriptor, FlmImage.Parse(ReadEntry(archive, context.PdscDirectory, descriptor.Path))));
             }
-            catch
+            catch (Exception ex)
             {
                 // Incompatible algorithm metadata never matters unless a pre-load write needs it.
+                failures.Add((descriptor, ex.Message));
             }
         }
 
@@ -567,7 +569,13 @@ public static class CmsisPackAlgorithmBuilder
                 .ThenBy(item => item.Flm.FlashSize)
                 .FirstOrDefault();
             // When nothing matches, the default tuple has a null Descriptor and the write is
-            // ignored. Algorithms are added once per path.
+            // ignored, unless the PDSC range of an algorithm that failed to load holds it.
+            // Algorithms are added once per path.
+            var failure = failures.FirstOrDefault(item => item.Descriptor.Size == 0
+                                                          || (write.Address >= item.Descriptor.Start
+                                                              && end <= (ulong)item.Descriptor.Start + item.Descriptor.Size));
+            if (match.Descriptor is null && failure.Descriptor is not null)
+                throw new InvalidDataException($"Pre-program script writes 0x{write.Address:X8}, but Flash Algorithm '{failure.Descriptor.Path}' cannot be used: {failure.Error}");
             if (match.Descriptor is not null && match.Flm is not null && !selected.Any(item => string.Equals(item.Descriptor.Path, match.Descriptor.Path, StringComparison.OrdinalIgnoreCase)))
                 selected.Add(match);
         }

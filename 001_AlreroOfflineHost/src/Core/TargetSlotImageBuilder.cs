@@ -318,6 +318,10 @@ public static class TargetSlotImageBuilder
         {
             throw new ArgumentException("Firmware name bitmap exceeds its slot field.");
         }
+        if (nameBytes.Length > 128)
+        {
+            throw new ArgumentException("Firmware name exceeds its 128-byte slot field.");
+        }
         var info = new byte[InfoSize];
         Array.Fill(info, (byte)0xff);
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(0, 4), TargetInfoMagic);
