@@ -174,15 +174,15 @@ public static class CmsisPackAlgorithmBuilder
             for (int i = 0; i < 512; i++)
             {
                 var entry = ReadVirtual(elf, sections, checked(deviceAddress + 0xA0 + (uint)i * 8), 8);
-                uint skipSize = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(0, 4));
-                uint skipAddress = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(4, 4));
-                if (skipSize == 0xFFFFFFFF && skipAddress == 0xFFFFFFFF)
+                uint sectorSize = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(0, 4));
+                uint sectorAddress = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(4, 4));
+                if (sectorSize == 0xFFFFFFFF && sectorAddress == 0xFFFFFFFF)
                     break;
                 // An entry with size 0, or with an address of all ones but a size that is not all
                 // ones, is rejected instead of being read as a terminator.
-                if (skipSize == 0 || skipAddress == 0xFFFFFFFF)
+                if (sectorSize == 0 || sectorAddress == 0xFFFFFFFF)
                     throw new InvalidDataException("FLM FlashDevice sector table is invalid.");
-                sectors.Add((skipAddress, skipSize));
+                sectors.Add((sectorAddress, sectorSize));
             }
             if (sectors.Count == 0)
                 throw new InvalidDataException("FLM FlashDevice has no sector table entries.");
@@ -215,25 +215,25 @@ public static class CmsisPackAlgorithmBuilder
             const uint TargetCrcSectionMagic = 0x31435243; // "CRC1"
             // When a stub is appended, the image is laid out as header, algorithm, stub at a
             // 4-aligned offset, then transport space at an 8-aligned offset, with a 16-byte footer
-            // last. For example, with programOrigin 0x404 and a 0x100-byte stub, descriptor is
-            // 0x404, sbIndex is AlignUp(0x504, 8) = 0x508, and the length is 0x508 + transportSize
-            // + 16.
-            uint descriptor = appendStub ? AlignUp((uint)programOrigin, 4) : 0;
-            uint sbIndex = appendStub ? AlignUp(checked(descriptor + (uint)stub.Length), 8) : 0;
-            byte[] programImage = new byte[appendStub ? checked((int)sbIndex + transportSize + 16) : programOrigin];
+            // last. For example, with programOrigin 0x404 and a 0x100-byte stub, stubOffset is
+            // 0x404, transportOffset is AlignUp(0x504, 8) = 0x508, and the length is 0x508 +
+            // transportSize + 16.
+            uint stubOffset = appendStub ? AlignUp((uint)programOrigin, 4) : 0;
+            uint transportOffset = appendStub ? AlignUp(checked(stubOffset + (uint)stub.Length), 8) : 0;
+            byte[] programImage = new byte[appendStub ? checked((int)transportOffset + transportSize + 16) : programOrigin];
             BinaryPrimitives.WriteUInt32LittleEndian(programImage.AsSpan(0, 4), FlashBlobHeader);
             _algoData.CopyTo(programImage, 4);
             if (appendStub)
             {
-                stub.CopyTo(programImage, checked((int)descriptor));
+                stub.CopyTo(programImage, checked((int)stubOffset));
                 // The footer holds four words in this order: the section magic, the stub offset,
                 // the transport offset and the transport size. These are the only things that
                 // locate the stub inside the image.
                 var footer = programImage.AsSpan(programImage.Length - 16, 16);
                 uint marker = secureSwdTransport ? SwdSectionMagic : TargetCrcSectionMagic;
                 BinaryPrimitives.WriteUInt32LittleEndian(footer, marker);
-                BinaryPrimitives.WriteUInt32LittleEndian(footer[4..], descriptor);
-                BinaryPrimitives.WriteUInt32LittleEndian(footer[8..], sbIndex);
+                BinaryPrimitives.WriteUInt32LittleEndian(footer[4..], stubOffset);
+                BinaryPrimitives.WriteUInt32LittleEndian(footer[8..], transportOffset);
                 BinaryPrimitives.WriteUInt32LittleEndian(footer[12..], checked((uint)transportSize));
             }
 
@@ -270,7 +270,7 @@ public static class CmsisPackAlgorithmBuilder
             // buffer. The check on algorithmBuffer >= PageSize keeps the subtraction from
             // wrapping.
             bool canUseSplitProgramBuffer = algorithmBuffer >= PageSize;
-            uint programBuffer2Candidate = (uint)(canUseSplitProgramBuffer ? AlignDown(algorithmBuffer - PageSize, 16) : 0);
+            uint programBuffer2Candidate = canUseSplitProgramBuffer ? AlignDown(algorithmBuffer - PageSize, 16) : 0;
             bool hasSplitProgramBuffer = canUseSplitProgramBuffer &&
                                          programBuffer2Candidate >= stack &&
                                          (programBuffer2Candidate - stack) >= MinimumTwoBufferStackSize;
@@ -328,9 +328,8 @@ public static class CmsisPackAlgorithmBuilder
         private uint EntryOffset(string name)
         {
             // Symbol values are offsets from the start of PrgCode, and PrgCode sits at image
-            // offset 4. A missing optional entry point becomes 0xFFFFFFFF, the same value as
-            // MissingEntry.
-            return _symbols.TryGetValue(name, out uint address) ? checked(4 + address) : 0xFFFFFFFF;
+            // offset 4. A missing optional entry point becomes MissingEntry.
+            return _symbols.TryGetValue(name, out uint address) ? checked(4 + address) : MissingEntry;
         }
 
         private static Dictionary<string, uint> ReadSymbols(byte[] elf, IReadOnlyList<ElfSection> sections)
