@@ -40,12 +40,11 @@ public sealed class AlreroFrameStreamParser
             {
                 // No start was found, but a trailing 'h' could be the first half of a start marker
                 // whose 0 has not arrived yet, so it is kept.
-                var retainedTerminator = _buffer[^1] == (byte)'h';
-                var retained = retainedTerminator ? _buffer[^1] : default;
+                var endsWithStartByte = _buffer[^1] == (byte)'h';
                 _buffer.Clear();
-                if (retainedTerminator)
+                if (endsWithStartByte)
                 {
-                    _buffer.Add(retained);
+                    _buffer.Add((byte)'h');
                 }
 
                 return false;
@@ -61,10 +60,10 @@ public sealed class AlreroFrameStreamParser
                 return false;
             }
 
-            var payloadLength = _buffer[2];
+            var lengthByte = _buffer[2];
             // Decode rejects a length byte below 2, so drop this candidate start and search again
             // from the next byte.
-            if (payloadLength < 2)
+            if (lengthByte < 2)
             {
                 _buffer.RemoveAt(0);
                 continue;
@@ -72,7 +71,7 @@ public sealed class AlreroFrameStreamParser
 
             // The frame is five fixed bytes plus the length byte. For example, a length byte of 6
             // gives an 11-byte frame.
-            var declaredLength = payloadLength + 5;
+            var declaredLength = lengthByte + 5;
             if (_buffer.Count < declaredLength)
             {
                 return false;
