@@ -26,7 +26,7 @@ public static partial class TargetScriptCompiler
     /// 1004 bytes: the 24-byte header plus 49 instructions of 20 bytes each (24 + 49 * 20 = 1004),
     /// so MaxInstructions is what keeps an image within this size.
     /// </summary>
-    public const int MaxImageSize = 1024 - 20;
+    public const int MaxImageSize = HeaderSize + MaxInstructions * InstructionSize;
     public const int MaxSourceLength = 64 * 1024;
     public const uint DefaultInstructionDelayMs = 5;
     public const uint MaxInstructionDelayMs = 1_000;
@@ -206,9 +206,8 @@ public static partial class TargetScriptCompiler
         BinaryPrimitives.WriteUInt32LittleEndian(
             image.AsSpan(8), checked((uint)instructionBytes.Length));
         BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(12), crc);
-        // The inter-instruction delay goes at byte 20, the last four bytes of the 24-byte header;
-        // InstructionSize happens to equal 20.
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(InstructionSize), instructionDelayMs);
+        // The inter-instruction delay goes at byte 20, the last four bytes of the 24-byte header.
+        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(20), instructionDelayMs);
         instructionBytes.CopyTo(image, HeaderSize);
         return new TargetScriptBuildResult(image, instructions.Count, crc, instructionDelayMs);
     }
@@ -485,7 +484,7 @@ public static partial class TargetScriptCompiler
                 Error(lineNumber, "跳转目标必须是合法标签名。");
             }
             return new(
-                (byte)InstructionOpcode.JumpIf, byte.MinValue,
+                (byte)InstructionOpcode.JumpIf,
                 Register: ParseRegister(args[0], lineNumber), Aux: name == "if_ne" ? (byte)1 : (byte)0,
                 Arg0: ParseNumber(args[1], lineNumber), Arg1: ParseNumber(args[2], lineNumber),
                 BranchLabel: args[3], Line: lineNumber);
