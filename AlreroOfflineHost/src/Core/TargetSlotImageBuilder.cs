@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace Alrero.Offline.Host.Core;
 
 public static class TargetSlotImageBuilder
@@ -82,9 +84,9 @@ public static class TargetSlotImageBuilder
         foreach (var scriptResult in (IEnumerable<TargetScriptBuildResult?>)
                  [options.PreProgramScript, options.PostProgramScript])
         {
-            // Each script image must be at least 24 bytes; a shorter one is rejected before
-            // anything is packed.
-            if (scriptResult is not null && scriptResult.Image.Length < 24)
+            // Each script image must be at least its 24-byte header; a shorter one is rejected
+            // before anything is packed.
+            if (scriptResult is not null && scriptResult.Image.Length < TargetScriptCompiler.HeaderSize)
             {
                 throw new ArgumentException("Script image has an invalid size.");
             }
@@ -138,7 +140,6 @@ public static class TargetSlotImageBuilder
         algorithmArea.CopyTo(image, InfoSize);
         firmware.CopyTo(image, InfoSize + AlgorithmAreaSize);
         runtime.CopyTo(image, InfoSize + AlgorithmAreaSize + firmwareMaxSize);
-        var layoutVersion = LayoutVersion;
         return new TargetSlotBuildResult(
             image,
             segments[0].TargetAddress,
@@ -154,7 +155,7 @@ public static class TargetSlotImageBuilder
             options.SmartProgram,
             options.VerifyMode,
             options.CompletionAction,
-            layoutVersion,
+            LayoutVersion,
             options.PreProgramScript?.InstructionCount ?? 0,
             options.PreProgramScript?.PayloadCrc32 ?? 0,
             options.PreProgramScript?.InstructionDelayMs ?? 0,
@@ -209,9 +210,9 @@ public static class TargetSlotImageBuilder
                     continue;
                 }
                 var sourceOffset = checked((int)(start - sourceSegment.StartAddress));
-                var offsetInOutput = checked((int)(end - start));
-                output.Write(sourceSegment.Data, sourceOffset, offsetInOutput);
-                segments.Add(new FirmwareSegment(checked((uint)start), checked((uint)offsetInOutput)));
+                var length = checked((int)(end - start));
+                output.Write(sourceSegment.Data, sourceOffset, length);
+                segments.Add(new FirmwareSegment(checked((uint)start), checked((uint)length)));
             }
         }
         if (segments.Count == 0)
@@ -275,8 +276,8 @@ public static class TargetSlotImageBuilder
         {
             throw new InvalidDataException("Flash algorithm package is shorter than the 19-word header.");
         }
-        var imageSize = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(input[..4]);
-        var sectorCount = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(input.Slice(18 * 4, 4));
+        var imageSize = BinaryPrimitives.ReadUInt32LittleEndian(input[..4]);
+        var sectorCount = BinaryPrimitives.ReadUInt32LittleEndian(input.Slice(18 * 4, 4));
         if (imageSize == 0)
         {
             throw new InvalidDataException("Flash algorithm image_size is zero.");
@@ -324,17 +325,17 @@ public static class TargetSlotImageBuilder
         }
         var info = new byte[InfoSize];
         Array.Fill(info, (byte)0xff);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(0, 4), TargetInfoMagic);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(0, 4), TargetInfoMagic);
         // The 128-byte name field is zeroed first, so a shorter name stays zero-terminated.
         info.AsSpan(4, 128).Clear();
         nameBytes.AsSpan().CopyTo(info.AsSpan(4, nameBytes.Length));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(132, 4), checked((uint)firmwareSize));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(136, 4), firmwareCrc32);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(140, 4), segments[0].TargetAddress);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(144, 4), checked((uint)algorithmSize));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(148, 4), algorithmCrc32);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(152, 4), (uint)options.PowerMode);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(156, 4), options.Baudrate);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(132, 4), checked((uint)firmwareSize));
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(136, 4), firmwareCrc32);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(140, 4), segments[0].TargetAddress);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(144, 4), checked((uint)algorithmSize));
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(148, 4), algorithmCrc32);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(152, 4), (uint)options.PowerMode);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(156, 4), options.Baudrate);
         var completionFlags = options.CompletionAction switch
         {
             TargetCompletionAction.None => 0u,
@@ -359,65 +360,65 @@ public static class TargetSlotImageBuilder
             verifyFlags |
             (options.SecureSwdTransport ? 0u : 0x20u) |
             (options.DisableDoubleBuffer ? 0x200u : 0u);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(160, 4), layoutFlags);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(164, 4), options.AllowedProgramCount);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(168, 4), LayoutVersion);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(172, 4), checked((uint)segments.Count));
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(160, 4), layoutFlags);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(164, 4), options.AllowedProgramCount);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(168, 4), LayoutVersion);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(172, 4), checked((uint)segments.Count));
         // 32 segment entries of 8 bytes each run from 176 to 432, which is where the region count
         // begins.
         for (var index = 0; index < segments.Count; index++)
         {
             var offset = 176 + index * 8;
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset, 4), segments[index].TargetAddress);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 4, 4), segments[index].Size);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset, 4), segments[index].TargetAddress);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 4, 4), segments[index].Size);
         }
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(432, 4), checked((uint)flashRegions.Count));
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(432, 4), checked((uint)flashRegions.Count));
         // Regions are stored in the caller's order, not the sorted order used for validation.
         // Eight entries from 436 end at 500, where the erase mode sits.
         for (var index = 0; index < flashRegions.Count; index++)
         {
             var offset = 436 + index * 8;
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset, 4), flashRegions[index].Start);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 4, 4), flashRegions[index].Size);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset, 4), flashRegions[index].Start);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 4, 4), flashRegions[index].Size);
         }
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(500, 4), (uint)options.EraseMode);
+        BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(500, 4), (uint)options.EraseMode);
         // The bitmap field runs from 504 for 2472 bytes and ends at 2976, where the script
         // container starts.
         nameBitmap.AsSpan().CopyTo(info.AsSpan(NameBitmapOffset, nameBitmap.Length));
         var preScriptSize = options.PreProgramScript?.Image.Length ?? 0;
         var postScriptSize = options.PostProgramScript?.Image.Length ?? 0;
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(
+        BinaryPrimitives.WriteUInt32LittleEndian(
             info.AsSpan(PreProgramScriptOffset, 4), ScriptContainerMagic);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(
+        BinaryPrimitives.WriteUInt16LittleEndian(
             info.AsSpan(PreProgramScriptOffset + 4, 2), checked((ushort)preScriptSize));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(
+        BinaryPrimitives.WriteUInt16LittleEndian(
             info.AsSpan(PreProgramScriptOffset + 6, 2), checked((ushort)postScriptSize));
         // The post script follows the pre script directly, so a reader locates it using the pre
         // size stored at offset +4.
         options.PreProgramScript?.Image.CopyTo(info.AsSpan(PreProgramScriptOffset + 8));
         options.PostProgramScript?.Image.CopyTo(info.AsSpan(PreProgramScriptOffset + 8 + preScriptSize));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(
+        BinaryPrimitives.WriteUInt32LittleEndian(
             info.AsSpan(EncryptionOffset, 4), EncryptionTypeAsconAead128);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(
+        BinaryPrimitives.WriteUInt32LittleEndian(
             info.AsSpan(EncryptionOffset + 4, 4), EncryptionKeyId);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(
+        BinaryPrimitives.WriteUInt32LittleEndian(
             info.AsSpan(AuxiliaryDirectoryOffset, 4), AuxiliaryDirectoryMagic);
         // The auxiliary directory holds the magic, a version byte, the entry count, the entry size
         // (20) at 4006, 4 zero bytes, and then the entries from 4012. Four entries end at 4092,
         // inside the 4096-byte info area.
         info[AuxiliaryDirectoryOffset + 4] = 1;
         info[AuxiliaryDirectoryOffset + 5] = checked((byte)auxiliaryEntries.Count);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(info.AsSpan(4006, 2), 20);
-        info.AsSpan(4008, 4).Clear();
+        BinaryPrimitives.WriteUInt16LittleEndian(info.AsSpan(AuxiliaryDirectoryOffset + 6, 2), 20);
+        info.AsSpan(AuxiliaryDirectoryOffset + 8, 4).Clear();
         for (var index = 0; index < auxiliaryEntries.Count; index++)
         {
             var item = auxiliaryEntries[index];
-            var offset = 4012 + index * 20;
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset, 4), item.Offset);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 4, 4), item.Size);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 8, 4), item.Crc32);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 12, 4), item.FlashStart);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 16, 4), item.FlashSize);
+            var offset = AuxiliaryDirectoryOffset + 12 + index * 20;
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset, 4), item.Offset);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 4, 4), item.Size);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 8, 4), item.Crc32);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 12, 4), item.FlashStart);
+            BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(offset + 16, 4), item.FlashSize);
         }
         return (info, 0xffff_ffff);
     }
@@ -433,15 +434,15 @@ public static class TargetSlotImageBuilder
         var area = new byte[RuntimeAreaSize];
         Array.Fill(area, (byte)0xff);
         var block = area.AsSpan(0, RuntimeCopySize);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(0, 4), algorithmCrc32);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(4, 4), firmwareCrc32);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(8, 4), 0);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(12, 4), RuntimeMagic);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(4088, 4), 0);
+        BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(0, 4), algorithmCrc32);
+        BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(4, 4), firmwareCrc32);
+        BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(8, 4), 0);
+        BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(12, 4), RuntimeMagic);
+        BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(4088, 4), 0);
         // The block CRC covers bytes 0 to 4091 and is stored in the last 4 bytes, so every field,
         // including the zero word at 4088, must be written before it is computed.
         var crc = Crc.Ieee32(block[..4092]);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(4092, 4), crc);
+        BinaryPrimitives.WriteUInt32LittleEndian(block.Slice(4092, 4), crc);
         return area;
     }
 }
