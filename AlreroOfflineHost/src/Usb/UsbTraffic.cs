@@ -38,8 +38,8 @@ public sealed class UsbTrafficLog
         lock (_sync)
         {
             if (!_enabled) return;
-            // Bit 0x80 marks IN. Empty IN reads with result 0 or -7 are dropped.
-            if ((endpoint & 0x80) != 0 && bytes.IsEmpty && result is 0 or -7) return;
+            // Bit 0x80 marks IN. Empty IN reads that succeeded or timed out are dropped.
+            if ((endpoint & 0x80) != 0 && bytes.IsEmpty && result is 0 or LibUsbAlreroTransport.Native.LibUsbErrorTimeout) return;
             // Evicts the oldest entry so the count never exceeds Capacity.
             if (_entries.Count == Capacity) _entries.Dequeue();
             _entries.Enqueue(new(++_sequence, DateTimeOffset.UtcNow,

@@ -1,8 +1,6 @@
 using NetOcd.Api;
 using NetOcd.Probes.CmsisDap;
 using System.Diagnostics;
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
 
 namespace Alrero.Offline.Host.Services.Online;
 

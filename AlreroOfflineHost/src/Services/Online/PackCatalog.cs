@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-
 namespace Alrero.Offline.Host.Services.Online;
 
 /// <summary>
@@ -14,12 +11,12 @@ public sealed class PackCatalog
 
     public IReadOnlyList<PackView> GetPacks()
     {
-        var sharedDevices = _library.ListDevices();
+        var devices = _library.ListDevices();
         return _library.ListSources(false).Select(source => new PackView(
             source.Id,
             source.OriginalFileName,
             source.DisplayName,
-            sharedDevices.Where(device => device.SourceId == source.Id).Select(device => device.Name).ToArray())).ToArray();
+            devices.Where(device => device.SourceId == source.Id).Select(device => device.Name).ToArray())).ToArray();
     }
 
     public string ResolvePath(string id) => _library.ResolveSourcePath(id);
