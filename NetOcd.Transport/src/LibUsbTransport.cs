@@ -68,7 +68,7 @@ public sealed partial class LibUsbTransport : IProbeTransport, IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    private unsafe nint OpenMatchingDevice()
+    private nint OpenMatchingDevice()
     {
         var count = LibUsb.GetDeviceList(_context, out var list);
         // A failed enumeration releases the context from Init before throwing, as a failed

@@ -116,7 +116,7 @@ public static class LinuxCmsisDapDiscovery
                 .Select(path => new
                 {
                     Address = ReadHex8(path, "bEndpointAddress"),
-                    Size = ReadInt(path, "wMaxPacketSize", 64),
+                    Size = ReadHexInt(path, "wMaxPacketSize", 64),
                 })
                 .ToList();
             // Bit 7 of bEndpointAddress marks IN. The lowest-numbered IN and non-zero OUT
@@ -172,7 +172,7 @@ public static class LinuxCmsisDapDiscovery
             ? value : (byte)0;
 
     // Sysfs writes wMaxPacketSize in hex, as it does the other descriptor fields ("0040" is 64).
-    private static int ReadInt(string directory, string file, int fallback) =>
+    private static int ReadHexInt(string directory, string file, int fallback) =>
         int.TryParse(Read(directory, file), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value)
             ? value : fallback;
 }

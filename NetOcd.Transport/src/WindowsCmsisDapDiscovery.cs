@@ -26,9 +26,8 @@ public static class WindowsCmsisDapDiscovery
 
     private static IEnumerable<CmsisDapDeviceDescriptor> FindPnpDevices()
     {
-        // Flags 0x2 and 0x4 are DIGCF_PRESENT and DIGCF_ALLCLASSES: only attached devices, across
-        // all setup classes, with USB enumerator.
-        var infoSet = WindowsHidNative.SetupDiGetClassDevsAll(0, "USB", 0, 0x00000002 | 0x00000004);
+        // Only attached devices, across all setup classes, with USB enumerator.
+        var infoSet = WindowsHidNative.SetupDiGetClassDevsAll(0, "USB", 0, WindowsHidNative.DiGetClassFlagPresent | WindowsHidNative.DiGetClassFlagAllClasses);
         if (infoSet == InvalidHandle)
         {
             yield break;
@@ -41,16 +40,16 @@ public static class WindowsCmsisDapDiscovery
                 var data = new WindowsHidNative.SpDevinfoData { Size = (uint)Marshal.SizeOf<WindowsHidNative.SpDevinfoData>() };
                 if (!WindowsHidNative.SetupDiEnumDeviceInfo(infoSet, memberIndex, ref data))
                 {
-                    // Error 259 is ERROR_NO_MORE_ITEMS, the normal end of enumeration; other
-                    // failures skip just that index.
-                    if (Marshal.GetLastWin32Error() == 259) break;
+                    // ERROR_NO_MORE_ITEMS is the normal end of enumeration; other failures skip just
+                    // that index.
+                    if (Marshal.GetLastWin32Error() == WindowsHidNative.ErrorNoMoreItems) break;
                     continue;
                 }
 
-                var product = GetProperty(infoSet, ref data, 0x0000000C) /* SPDRP_FRIENDLYNAME */;
+                var product = GetProperty(infoSet, ref data, WindowsHidNative.SpdrpFriendlyName);
                 if (string.IsNullOrWhiteSpace(product))
                 {
-                    product = GetProperty(infoSet, ref data, 0x00000000) /* SPDRP_DEVICEDESC */;
+                    product = GetProperty(infoSet, ref data, WindowsHidNative.SpdrpDeviceDescription);
                 }
 
                 if (product.Contains("CMSIS-DAP", StringComparison.OrdinalIgnoreCase) ||
@@ -62,7 +61,7 @@ public static class WindowsCmsisDapDiscovery
                     if (!string.IsNullOrWhiteSpace(serial))
                     {
                         yield return new CmsisDapDeviceDescriptor(
-                            GetProperty(infoSet, ref data, 0x0000000B) /* SPDRP_MFG */,
+                            GetProperty(infoSet, ref data, WindowsHidNative.SpdrpManufacturer),
                             product,
                             serial,
                             ParseHexPart(instanceId, "vid_"),
@@ -156,8 +155,7 @@ public static class WindowsCmsisDapDiscovery
             current = parent;
             // The device id is null-terminated inside the buffer; a missing terminator uses the
             // whole buffer.
-            var s = new string(buffer, 0, Array.IndexOf(buffer, '\0') is var idx && idx >= 0 ? idx : buffer.Length);
-            currentId = s;
+            currentId = new string(buffer, 0, Array.IndexOf(buffer, '\0') is var idx && idx >= 0 ? idx : buffer.Length);
         }
 
         // No parent carries a real serial. The instance id's own segment is one Windows made up

@@ -10,7 +10,12 @@ namespace NetOcd.Transport;
 internal static class WindowsHidNative
 {
     public const uint DiGetClassFlagPresent = 0x00000002;
+    public const uint DiGetClassFlagAllClasses = 0x00000004;
     public const uint DiFlagDeviceInterface = 0x00000010;
+    public const uint SpdrpDeviceDescription = 0x00000000;
+    public const uint SpdrpService = 0x00000004;
+    public const uint SpdrpManufacturer = 0x0000000B;
+    public const uint SpdrpFriendlyName = 0x0000000C;
     public const int ErrorNoMoreItems = 259;
     public const uint GenericRead = 0x80000000;
     public const uint GenericWrite = 0x40000000;

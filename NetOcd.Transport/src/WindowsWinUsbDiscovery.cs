@@ -5,9 +5,6 @@ namespace NetOcd.Transport;
 /// <summary>Finds CMSIS-DAP v2 interfaces that Windows has bound to the WinUSB driver.</summary>
 public static class WindowsWinUsbDiscovery
 {
-    private const uint SpdrpDeviceDescription = 0x00000000;
-    private const uint SpdrpService = 0x00000004;
-    private const uint SpdrpManufacturer = 0x0000000B;
     private static readonly IntPtr InvalidHandle = new(-1);
 
     public static IReadOnlyList<CmsisDapDeviceDescriptor> FindDevices()
@@ -20,7 +17,7 @@ public static class WindowsWinUsbDiscovery
         List<CmsisDapDeviceDescriptor> devices = [];
         // DIGCF_PRESENT | DIGCF_ALLCLASSES under the USB enumerator: each composite-device interface
         // is a device node of its own, so the v2 interface appears here with its own service.
-        var infoSet = WindowsHidNative.SetupDiGetClassDevsAll(0, "USB", 0, 0x00000002 | 0x00000004);
+        var infoSet = WindowsHidNative.SetupDiGetClassDevsAll(0, "USB", 0, WindowsHidNative.DiGetClassFlagPresent | WindowsHidNative.DiGetClassFlagAllClasses);
         if (infoSet == InvalidHandle)
         {
             return devices;
@@ -37,7 +34,7 @@ public static class WindowsWinUsbDiscovery
                     continue;
                 }
 
-                if (!string.Equals(WindowsCmsisDapDiscovery.GetProperty(infoSet, ref data, SpdrpService), "WinUSB", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(WindowsCmsisDapDiscovery.GetProperty(infoSet, ref data, WindowsHidNative.SpdrpService), "WinUSB", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -47,7 +44,7 @@ public static class WindowsWinUsbDiscovery
                 var name = GetBusReportedDescription(infoSet, ref data);
                 if (string.IsNullOrWhiteSpace(name))
                 {
-                    name = WindowsCmsisDapDiscovery.GetProperty(infoSet, ref data, SpdrpDeviceDescription);
+                    name = WindowsCmsisDapDiscovery.GetProperty(infoSet, ref data, WindowsHidNative.SpdrpDeviceDescription);
                 }
 
                 if (!(name.Contains("CMSIS-DAP", StringComparison.OrdinalIgnoreCase) || name.Contains("DAPLink", StringComparison.OrdinalIgnoreCase)) ||
@@ -58,7 +55,7 @@ public static class WindowsWinUsbDiscovery
 
                 var instanceId = WindowsCmsisDapDiscovery.GetInstanceId(infoSet, ref data);
                 devices.Add(new CmsisDapDeviceDescriptor(
-                    WindowsCmsisDapDiscovery.GetProperty(infoSet, ref data, SpdrpManufacturer),
+                    WindowsCmsisDapDiscovery.GetProperty(infoSet, ref data, WindowsHidNative.SpdrpManufacturer),
                     name,
                     WindowsCmsisDapDiscovery.FindUsbSerial(data.DeviceInstance, instanceId),
                     WindowsCmsisDapDiscovery.ParseHexPart(instanceId, "vid_"),
