@@ -1,5 +1,3 @@
-using NetOcd.Transport;
-
 namespace NetOcd.Api;
 
 /// <summary>

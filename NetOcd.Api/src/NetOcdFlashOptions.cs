@@ -1,5 +1,3 @@
-using NetOcd.Formats;
-
 namespace NetOcd.Api;
 
 public sealed record NetOcdFlashOptions : NetOcdConnectionOptions

@@ -1,6 +1,4 @@
-using NetOcd.Abstractions;
 using NetOcd.Probes.CmsisDap;
-using NetOcd.Formats;
 
 namespace NetOcd.Api;
 

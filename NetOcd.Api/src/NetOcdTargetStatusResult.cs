@@ -1,5 +1,3 @@
-using NetOcd.Abstractions;
-using NetOcd.Transport;
 using NetOcd.Probes.CmsisDap;
 
 namespace NetOcd.Api;

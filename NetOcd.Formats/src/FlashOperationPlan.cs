@@ -70,7 +70,7 @@ public sealed record FlashOperationPlan(
             {
                 var sector = FindSector(algorithm.Device, cursor);
                 // FLM sector addresses are offsets from the device start address.
-                var absoluteSector = checked(algorithm.Device.StartAddress + (uint)sector.Address);
+                var absoluteSector = checked(algorithm.Device.StartAddress + sector.Address);
                 if (!IsRangeInFlash(plan.FlashMemories, absoluteSector, sector.Size))
                     throw new InvalidOperationException(
                         $"FLM sector 0x{absoluteSector:X8}-0x{(ulong)absoluteSector + sector.Size - 1:X8} " +

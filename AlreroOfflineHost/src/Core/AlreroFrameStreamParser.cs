@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-
 namespace Alrero.Offline.Host.Core;
 
 public sealed class AlreroFrameStreamParser

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Text;
 using SkiaSharp;
 
 namespace Alrero.Offline.Host.Core;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Alrero.Offline.Host.Core;
 
 /// <summary>

@@ -291,7 +291,7 @@ public static class TargetSlotImageBuilder
         // + binds tighter than &, so the 76-byte header plus 8 bytes per sector is rounded up to
         // 4, and then the image follows. For 3 sectors, 76 + 24 = 100, so the package is 100 +
         // imageSize.
-        var sizeLong = ((ulong)AlgorithmHeaderSize + (ulong)sectorCount * AlgorithmSectorEntrySize + 3 & ~3UL)
+        var sizeLong = (AlgorithmHeaderSize + (ulong)sectorCount * AlgorithmSectorEntrySize + 3 & ~3UL)
             + imageSize;
         if (sizeLong > AlgorithmAreaSize || sizeLong > (ulong)input.Length)
         {

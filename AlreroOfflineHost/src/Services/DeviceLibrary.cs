@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text;
-using System.Xml;
 using Alrero.Offline.Host.Core;
 
 namespace Alrero.Offline.Host.Services;

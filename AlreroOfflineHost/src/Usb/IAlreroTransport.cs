@@ -1,6 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Alrero.Offline.Host.Usb;
 
 public interface IAlreroTransport : IAsyncDisposable

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Microsoft.Extensions.Logging;
 using NetOcd.Api;
 using NetOcd.Probes.CmsisDap;
 
@@ -250,7 +249,7 @@ public sealed partial class FlashJobManager(
         while (true)
         {
             job.CancellationToken.ThrowIfCancellationRequested();
-            var currentlyConnected = false;
+            bool currentlyConnected;
             // Any failure other than this job's cancellation counts as disconnected. Each check
             // waits up to 800 ms, and there is a 250 ms pause between checks.
             try

@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Logging;
-
 namespace Alrero.Offline.Host.Services.Online;
 
 public sealed partial class FlashJobManager
