@@ -1,5 +1,8 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using System.Xml.Linq;
 using Alrero.Offline.Host.Core;
 
 namespace Alrero.Offline.Host.Services;
@@ -24,7 +27,7 @@ public sealed class DeviceLibrary
     private const long MaxFlmSize = 32L * 1024 * 1024;
     private const long MaxExtractedSize = 256L * 1024 * 1024;
 
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true
     };
@@ -133,12 +136,12 @@ public sealed class DeviceLibrary
         if (!string.Equals(Path.GetExtension(originalFileName), ".pack", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Only .pack files are supported.");
         // Decides whether a re-import is "unchanged".
-        string contentHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(packBytes)).ToLowerInvariant();
+        string contentHash = Convert.ToHexString(SHA256.HashData(packBytes)).ToLowerInvariant();
         var identity = ReadPackageIdentity(packBytes);
         string packageId = identity.Vendor + "." + identity.Name;
         // The ID is derived from vendor.name alone, so re-importing any version of the same pack
         // overwrites the same files. It is 20 lowercase hex digits, matching IsValidId.
-        string sourceId = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+        string sourceId = Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(packageId.ToLowerInvariant()))).Substring(0, 20).ToLowerInvariant();
         string directory = kind == "builtin" ? _builtinDirectory : _externalDirectory;
         lock (_gate)
@@ -173,7 +176,7 @@ public sealed class DeviceLibrary
             try
             {
                 File.WriteAllBytes(archiveTemp, thinArchive);
-                File.WriteAllText(manifestTemp, System.Text.Json.JsonSerializer.Serialize(source, JsonOptions));
+                File.WriteAllText(manifestTemp, JsonSerializer.Serialize(source, JsonOptions));
                 // The archive is moved before the manifest. LoadSources skips manifests whose
                 // archive is missing, so a new manifest is never seen without its archive.
                 File.Move(archiveTemp, archivePath, true);
@@ -259,7 +262,7 @@ public sealed class DeviceLibrary
             ?? throw new InvalidDataException("Pack does not contain a .pdsc file.");
         if (pdsc.Length < 0 || pdsc.Length > MaxPdscSize) throw new InvalidDataException("Pack PDSC file is too large.");
         using var stream = pdsc.Open();
-        var document = System.Xml.Linq.XDocument.Load(stream, System.Xml.Linq.LoadOptions.None);
+        var document = XDocument.Load(stream, LoadOptions.None);
         var root = document.Root ?? throw new InvalidDataException("Pack PDSC has no root element.");
         // Matched by local name, so a namespace on the PDSC elements does not matter. A missing
         // element gives "".
@@ -284,7 +287,7 @@ public sealed class DeviceLibrary
             DeviceLibrarySource? source = null;
             try
             {
-                source = System.Text.Json.JsonSerializer.Deserialize<DeviceLibrarySource>(File.ReadAllText(manifest), JsonOptions);
+                source = JsonSerializer.Deserialize<DeviceLibrarySource>(File.ReadAllText(manifest), JsonOptions);
                 // A manifest without its archive is skipped silently.
                 if (source is null || !File.Exists(ArchivePath(source))) source = null;
             }
